@@ -1,3 +1,5 @@
+using System.Security.Principal;
+
 namespace RentaFen.KeyManager.BrowserExtensionSetup;
 
 internal static class Program
