@@ -98,7 +98,7 @@ internal static class PolicyEngine
         settings["ahnadlmoimiabpkfbngpblfncfmfjmdo"] = new JsonObject
         {
             ["installation_mode"] = "normal_installed",
-            ["update_url"] = "https://keymanager.updates.example/browser-extension/updates.xml"
+            ["update_url"] = InstallerContract.UpdateManifestUrl
         };
 
         using (var chrome = baseKey.CreateSubKey(
@@ -334,7 +334,7 @@ internal static class PolicyEngine
         var shouldExist = action != InstallerAction.Uninstall;
         bool present = settings?["ahnadlmoimiabpkfbngpblfncfmfjmdo"] is JsonObject entry
             && entry["installation_mode"]?.GetValue<string>() == "normal_installed"
-            && entry["update_url"]?.GetValue<string>() == "https://keymanager.updates.example/browser-extension/updates.xml";
+            && entry["update_url"]?.GetValue<string>() == InstallerContract.UpdateManifestUrl;
         if ((shouldExist && !present) || (!shouldExist && present))
         {
             throw new InstallerException(
