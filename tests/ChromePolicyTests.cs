@@ -7,7 +7,10 @@ using Xunit;
 public class ChromePolicyTests : IDisposable
 {
     private const string Origin = "chrome-extension://" + InstallerContract.ExtensionId;
-    private const string Other = "{\"otherextensionidotherextensionid\":{\"installation_mode\":\"allowed\"}}";
+    private const string OtherEntry = "\"otherextensionidotherextensionid\":{\"installation_mode\":\"allowed\"}";
+    private const string Other = "{" + OtherEntry + "}";
+    private const string KeyManagerEntry = "\"" + InstallerContract.ExtensionId
+        + "\":{\"installation_mode\":\"normal_installed\",\"update_url\":\"" + InstallerContract.UpdateManifestUrl + "\"}";
 
     public ChromePolicyTests() => Dispose();
 
@@ -63,17 +66,15 @@ public class ChromePolicyTests : IDisposable
     [Fact]
     public void UninstallRemovesOnlyKeyManagerPolicy()
     {
-        PolicyEngine.Apply(InstallerAction.Install);
+        SetSettings("{" + KeyManagerEntry + "}");
         PolicyEngine.Apply(InstallerAction.Uninstall);
         Assert.Null(Settings());
 
-        SetSettings(Other);
+        SetSettings("{" + OtherEntry + "," + KeyManagerEntry + "}");
         foreach (var path in InstallerContract.LocalNetworkPolicyPaths)
-            Set(path, "https://intranet.example");
-        Set(InstallerContract.AddressSpacePolicyPath, "10.0.0.1:443=private");
-        Set(InstallerContract.ForceInstallPolicyPath, "otherext;https://other.example/updates.xml");
-        PolicyEngine.Apply(InstallerAction.Install);
-        Set(InstallerContract.ForceInstallPolicyPath, InstallerContract.ExtensionId);
+            Set(path, "https://intranet.example", Origin);
+        Set(InstallerContract.AddressSpacePolicyPath, InstallerContract.AddressSpaceOverride, "10.0.0.1:443=private");
+        Set(InstallerContract.ForceInstallPolicyPath, "otherext;https://other.example/updates.xml", InstallerContract.ExtensionId);
 
         PolicyEngine.Apply(InstallerAction.Uninstall);
 
