@@ -1,8 +1,3 @@
-using System.Net.Http;
-using System.Security.Authentication;
-using System.Security.Principal;
-using Microsoft.Win32;
-
 internal static class ApplicationConfiguration
 {
     public static void Initialize()

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Security;
 
 namespace RentaFen.KeyManager.BrowserExtensionSetup;
 

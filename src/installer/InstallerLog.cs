@@ -1,6 +1,3 @@
-using System.Reflection;
-using System.Security;
-
 namespace RentaFen.KeyManager.BrowserExtensionSetup;
 
 internal static class InstallerLog

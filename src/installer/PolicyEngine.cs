@@ -1,12 +1,6 @@
 using System.Globalization;
-using System.Net.Http.Headers;
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
-using System.Xml.Linq;
 using Microsoft.Win32;
 
 namespace RentaFen.KeyManager.BrowserExtensionSetup;
