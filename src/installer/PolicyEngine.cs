@@ -46,10 +46,10 @@ internal static class PolicyEngine
 {
     private static readonly string[] ManagedPaths =
     {
-        @"SOFTWARE\Policies\Google\Chrome\LocalNetworkAccessAllowedForUrls",
-        @"SOFTWARE\Policies\Google\Chrome\LocalNetworkAllowedForUrls",
-        @"SOFTWARE\Policies\Google\Chrome\LocalNetworkAccessIpAddressSpaceOverrides",
-        @"SOFTWARE\Policies\Google\Chrome\ExtensionInstallForcelist"
+        InstallerContract.LocalNetworkPolicyPaths[0],
+        InstallerContract.LocalNetworkPolicyPaths[1],
+        InstallerContract.AddressSpacePolicyPath,
+        InstallerContract.ForceInstallPolicyPath
     };
 
     internal static void ValidateExistingPolicy()
@@ -89,39 +89,39 @@ internal static class PolicyEngine
     private static void ApplyInstall(RegistryKey baseKey)
     {
         var settings = ReadExtensionSettings(baseKey) ?? new JsonObject();
-        settings["ahnadlmoimiabpkfbngpblfncfmfjmdo"] = new JsonObject
+        settings[InstallerContract.ExtensionId] = new JsonObject
         {
             ["installation_mode"] = "normal_installed",
             ["update_url"] = InstallerContract.UpdateManifestUrl
         };
 
         using (var chrome = baseKey.CreateSubKey(
-            @"SOFTWARE\Policies\Google\Chrome",
+            InstallerContract.ChromePolicyRoot,
             writable: true))
         {
             chrome.SetValue(
-                "ExtensionSettings",
+                InstallerContract.ExtensionSettings,
                 settings.ToJsonString(new JsonSerializerOptions { WriteIndented = false }),
                 RegistryValueKind.String);
 
             EnsurePolicyValue(
                 baseKey,
                 InstallerContract.LocalNetworkPolicyPaths[0],
-                "chrome-extension://ahnadlmoimiabpkfbngpblfncfmfjmdo",
+                "chrome-extension://" + InstallerContract.ExtensionId,
                 false);
             EnsurePolicyValue(
                 baseKey,
                 InstallerContract.LocalNetworkPolicyPaths[1],
-                "chrome-extension://ahnadlmoimiabpkfbngpblfncfmfjmdo",
+                "chrome-extension://" + InstallerContract.ExtensionId,
                 false);
             EnsurePolicyValue(
                 baseKey,
-                @"SOFTWARE\Policies\Google\Chrome\LocalNetworkAccessIpAddressSpaceOverrides",
-                "192.168.14.1:443=public",
+                InstallerContract.AddressSpacePolicyPath,
+                InstallerContract.AddressSpaceOverride,
                 false);
             RemovePolicyValues(
                 baseKey,
-                @"SOFTWARE\Policies\Google\Chrome\ExtensionInstallForcelist",
+                InstallerContract.ForceInstallPolicyPath,
                 true);
         }
     }
@@ -129,34 +129,34 @@ internal static class PolicyEngine
     private static void ApplyUninstall(RegistryKey baseKey)
     {
         var settings = ReadExtensionSettings(baseKey);
-        if (settings?.Remove("ahnadlmoimiabpkfbngpblfncfmfjmdo") == true)
+        if (settings?.Remove(InstallerContract.ExtensionId) == true)
         {
             using var chrome = baseKey.CreateSubKey(
-                @"SOFTWARE\Policies\Google\Chrome",
+                InstallerContract.ChromePolicyRoot,
                 writable: true);
             if (settings.Count == 0)
-                chrome.DeleteValue("ExtensionSettings", throwOnMissingValue: false);
+                chrome.DeleteValue(InstallerContract.ExtensionSettings, throwOnMissingValue: false);
             else
-                chrome.SetValue("ExtensionSettings", settings.ToJsonString(), RegistryValueKind.String);
+                chrome.SetValue(InstallerContract.ExtensionSettings, settings.ToJsonString(), RegistryValueKind.String);
         }
 
         foreach (var path in InstallerContract.LocalNetworkPolicyPaths)
             RemovePolicyValues(baseKey, path, false);
         RemovePolicyValues(
             baseKey,
-            @"SOFTWARE\Policies\Google\Chrome\LocalNetworkAccessIpAddressSpaceOverrides",
+            InstallerContract.AddressSpacePolicyPath,
             false);
         RemovePolicyValues(
             baseKey,
-            @"SOFTWARE\Policies\Google\Chrome\ExtensionInstallForcelist",
+            InstallerContract.ForceInstallPolicyPath,
             true);
     }
 
     private static JsonObject? ReadExtensionSettings(RegistryKey baseKey)
     {
-        using var chrome = baseKey.OpenSubKey(@"SOFTWARE\Policies\Google\Chrome");
+        using var chrome = baseKey.OpenSubKey(InstallerContract.ChromePolicyRoot);
         var value = chrome?.GetValue(
-            "ExtensionSettings",
+            InstallerContract.ExtensionSettings,
             null,
             RegistryValueOptions.DoNotExpandEnvironmentNames);
         if (value is null)
@@ -207,10 +207,10 @@ internal static class PolicyEngine
         if (key is null)
             return;
         var exact = path.Equals(
-            @"SOFTWARE\Policies\Google\Chrome\LocalNetworkAccessIpAddressSpaceOverrides",
+            InstallerContract.AddressSpacePolicyPath,
             StringComparison.OrdinalIgnoreCase)
-            ? "192.168.14.1:443=public"
-            : "chrome-extension://ahnadlmoimiabpkfbngpblfncfmfjmdo";
+            ? InstallerContract.AddressSpaceOverride
+            : "chrome-extension://" + InstallerContract.ExtensionId;
         foreach (var name in MatchingValueNames(key, exact, legacy))
             key.DeleteValue(name, throwOnMissingValue: false);
     }
@@ -223,8 +223,8 @@ internal static class PolicyEngine
                 null,
                 RegistryValueOptions.DoNotExpandEnvironmentNames) as string ?? string.Empty;
             return legacy
-                ? value.StartsWith("ahnadlmoimiabpkfbngpblfncfmfjmdo;", StringComparison.Ordinal)
-                  || value.Equals("ahnadlmoimiabpkfbngpblfncfmfjmdo", StringComparison.Ordinal)
+                ? value.StartsWith(InstallerContract.ExtensionId + ";", StringComparison.Ordinal)
+                  || value.Equals(InstallerContract.ExtensionId, StringComparison.Ordinal)
                 : value.Equals(exactValue, StringComparison.Ordinal);
         }).ToList();
 
@@ -242,13 +242,13 @@ internal static class PolicyEngine
     private static RegistrySnapshot Capture(RegistryKey baseKey)
     {
         var snapshot = new RegistrySnapshot();
-        using (var chrome = baseKey.OpenSubKey(@"SOFTWARE\Policies\Google\Chrome"))
+        using (var chrome = baseKey.OpenSubKey(InstallerContract.ChromePolicyRoot))
         {
             if (chrome?.GetValueNames().Contains(
-                    "ExtensionSettings",
+                    InstallerContract.ExtensionSettings,
                     StringComparer.OrdinalIgnoreCase) == true)
             {
-                snapshot.ExtensionSettings = SnapshotValue(chrome, "ExtensionSettings");
+                snapshot.ExtensionSettings = SnapshotValue(chrome, InstallerContract.ExtensionSettings);
             }
         }
 
@@ -285,13 +285,13 @@ internal static class PolicyEngine
         try
         {
             using var chrome = baseKey.CreateSubKey(
-                @"SOFTWARE\Policies\Google\Chrome",
+                InstallerContract.ChromePolicyRoot,
                 writable: true);
-            chrome.DeleteValue("ExtensionSettings", throwOnMissingValue: false);
+            chrome.DeleteValue(InstallerContract.ExtensionSettings, throwOnMissingValue: false);
             if (snapshot.ExtensionSettings is not null)
             {
                 chrome.SetValue(
-                    "ExtensionSettings",
+                    InstallerContract.ExtensionSettings,
                     snapshot.ExtensionSettings.Value,
                     snapshot.ExtensionSettings.Kind);
             }
@@ -326,7 +326,7 @@ internal static class PolicyEngine
     {
         var settings = ReadExtensionSettings(baseKey);
         var shouldExist = action != InstallerAction.Uninstall;
-        bool present = settings?["ahnadlmoimiabpkfbngpblfncfmfjmdo"] is JsonObject entry
+        bool present = settings?[InstallerContract.ExtensionId] is JsonObject entry
             && entry["installation_mode"]?.GetValue<string>() == "normal_installed"
             && entry["update_url"]?.GetValue<string>() == InstallerContract.UpdateManifestUrl;
         if ((shouldExist && !present) || (!shouldExist && present))
@@ -342,7 +342,7 @@ internal static class PolicyEngine
             var count = key is null ? 0
                 : MatchingValueNames(
                     key,
-                    "chrome-extension://ahnadlmoimiabpkfbngpblfncfmfjmdo",
+                    "chrome-extension://" + InstallerContract.ExtensionId,
                     false).Count;
             if ((shouldExist && count != 1) || (!shouldExist && count != 0))
             {
@@ -353,11 +353,11 @@ internal static class PolicyEngine
         }
 
         using (var addressSpace = baseKey.OpenSubKey(
-            @"SOFTWARE\Policies\Google\Chrome\LocalNetworkAccessIpAddressSpaceOverrides"))
+            InstallerContract.AddressSpacePolicyPath))
         {
             var count = addressSpace is null ? 0 : MatchingValueNames(
                 addressSpace,
-                "192.168.14.1:443=public",
+                InstallerContract.AddressSpaceOverride,
                 false).Count;
             if ((shouldExist && count != 1) || (!shouldExist && count != 0))
             {
@@ -368,7 +368,7 @@ internal static class PolicyEngine
         }
 
         using var forcelist = baseKey.OpenSubKey(
-            @"SOFTWARE\Policies\Google\Chrome\ExtensionInstallForcelist");
+            InstallerContract.ForceInstallPolicyPath);
         if (forcelist is not null && MatchingValueNames(forcelist, string.Empty, true).Count != 0)
         {
             throw new InstallerException(
