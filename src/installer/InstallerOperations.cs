@@ -19,7 +19,7 @@ internal static class InstallerOperations
         catch (Exception ex)
         {
             InstallerLog.Write("unexpected-failure", ex.GetType().Name);
-            return 19;
+            return (int)InstallerExitCode.PolicyWriteFailed;
         }
     }
 }

@@ -21,7 +21,7 @@ internal static class Program
         if (arguments.Quiet && !arguments.Elevated && !IsAdministrator())
         {
             InstallerLog.Write("elevation-required", arguments.Action.ToString().ToLowerInvariant());
-            return 18;
+            return (int)InstallerExitCode.ElevationRequired;
         }
 
         if (arguments.Quiet || arguments.Elevated)
