@@ -120,8 +120,7 @@ internal sealed class InstallerForm : Form
     {
         try
         {
-            var result = ReadinessChecks.Check(action);
-            status.Text = result.Summary;
+            status.Text = ReadinessChecks.Check(action).Summary;
         }
         catch (InstallerException exception)
         {

@@ -98,7 +98,6 @@ internal static class ReadinessChecks
     {
         using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(15) };
         HttpResponseMessage response;
-        string body;
         try
         {
             response = client.GetAsync(InstallerContract.UpdateManifestUrl).GetAwaiter().GetResult();
@@ -113,7 +112,7 @@ internal static class ReadinessChecks
         }
         if (!response.IsSuccessStatusCode)
             throw new InstallerException(InstallerExitCode.UpdateFeedUnavailable, "The KeyManager Chrome update feed did not return a successful response.");
-        body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+        var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 
         try
         {
